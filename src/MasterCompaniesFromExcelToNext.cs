@@ -307,7 +307,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             // The file name includes the UTC start time down to the second, for example "Companies
             // Extract Log 2024-01-31 09.05.07.txt"; a second run in the same second overwrites the
             // earlier log.
-            string logFilePath = String.Format("{0}\\{1}.txt", _LogsFolder, fileName);
+            string logFilePath = Path.Combine(_LogsFolder, String.Format("{0}.txt", fileName));
 
             // Both branches create or truncate the file, so an existing log with the same name is
             // replaced, not appended to.

@@ -23,7 +23,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
         /// They are static, so a second call in the same process keeps the columns found by the
         /// first call.
         /// </summary>
-        private static int IDX_IMPORTED = -1;
+        internal static int IDX_IMPORTED = -1;
         private static int IDX_ERROR_MESSAGE = -1;
 
         public static void ExcelDataAccess(TextWriter tw, string sheetName)
@@ -155,7 +155,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             tw.WriteLine(string.Format("- Finished! ({0})",DateTime.Now.Subtract(start)));
         }
 
-        private static void LoadIndexes(Row rowToProcess)
+        internal static void LoadIndexes(Row rowToProcess)
         {
             // LoadIndexes runs for every header row, but this guard means only the first header
             // row sets the columns; once IDX_IMPORTED is above zero, later header rows are
@@ -235,7 +235,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
         /// The message is written to both the log and the row's message column. The row's status
         /// cell is set to ERROR.
         /// </summary>
-        private static void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, int rowIndex, string errorMessage)
+        internal static void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, int rowIndex, string errorMessage)
         {
             tw.WriteLine(errorMessage);
 
@@ -243,7 +243,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
         }
 
-        private static void WriteSuccessExcel(Worksheet contractsSheet, int rowIndex, string message = null)
+        internal static void WriteSuccessExcel(Worksheet contractsSheet, int rowIndex, string message = null)
         {
             contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
             // This clears any error left on the row by an earlier run, because the default message
