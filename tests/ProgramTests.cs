@@ -1,6 +1,6 @@
 using System;
+using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Tests
@@ -11,21 +11,26 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
         public void AChoiceNotOnTheMenuShowsHowToCallWithItsLogInsideTheLogsDirectory()
         {
             TestPlatform platform = new TestPlatform();
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetIn(new StringReader("9" + Environment.NewLine));
-            Console.SetOut(output);
-            try
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", string.Format("\"{0}\"", Path.Combine(AppContext.BaseDirectory, "CompaniesFromExcel.dll")))
             {
-                // Main ends in Console.ReadKey, which throws when the input is redirected.
-                Assert.Throws<TargetInvocationException>(() => typeof(ExtractCompaniesFromExcel).Assembly.EntryPoint.Invoke(null, null));
-            }
-            finally
+                WorkingDirectory = platform.Folder,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+
+            string output;
+            using (Process program = Process.Start(start))
             {
-                Console.SetOut(console);
+                program.StandardInput.WriteLine("9");
+                program.StandardInput.Close();
+                output = program.StandardOutput.ReadToEnd();
+                program.StandardError.ReadToEnd();
+                program.WaitForExit();
             }
 
-            Assert.Contains("Invalid call. Ex.", output.ToString());
+            // Main ends in Console.ReadKey, which fails once the input is redirected.
+            Assert.Contains("insert sheet number" + Environment.NewLine + "Invalid call. Ex. CompaniesFromExcel.dll sheet=<sheet>", output);
             Assert.Single(Directory.GetFiles(Path.Combine(platform.Folder, "Logs"), "Companies Extract Log *.txt"));
         }
     }
