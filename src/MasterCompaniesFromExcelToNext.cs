@@ -142,7 +142,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                         userLoadFromExcel.LoadUsers(tw);
                         break;
                     case SHEETCOMPANIESFIXMKT:
-                        tw.WriteLine(String.Format("#### Begining to Extract Users Data - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(String.Format("#### Begining to Extract Companies Marketplace Data - {0} \n", Convert.ToString(DateTime.Now)));
                         ExtractCompaniesFixMktFromExcel.ExcelDataAccess(tw, SHEETCOMPANIESFIXMKT);
                         break;
                     default:
