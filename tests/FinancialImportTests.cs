@@ -10,19 +10,12 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
     {
         private static readonly string[] Header = { "Fiscal Year", "Revenue", "EBITDA", "Company Fiscal Id" };
 
-        private static Company NewCompany(string vat)
-        {
-            Company company = new Company() { VAT = vat, CommercialName = "Company " + vat, IsActive = true };
-            company.Persist();
-            return company;
-        }
-
         [Fact]
         public void EveryYearIsSavedAndTheProfilePointsAtTheLatest()
         {
             TestPlatform platform = new TestPlatform();
-            Company alfa = NewCompany("500100200");
-            Company beta = NewCompany("500100300");
+            Company alfa = TestPlatform.NewCompany("500100200");
+            Company beta = TestPlatform.NewCompany("500100300");
             platform.Sheet("Financial", Header,
                 new object[] { 2022, "5%", 120000.5, "500100200" },
                 new object[] { 2024, "9%", 160000, "500100200" },
@@ -41,7 +34,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
         public void AMissingOrInvalidMandatoryFieldSavesNothing()
         {
             TestPlatform platform = new TestPlatform();
-            Company alfa = NewCompany("500100200");
+            Company alfa = TestPlatform.NewCompany("500100200");
             platform.Sheet("Financial", Header,
                 new object[] { 2022, "5%", 120000, "500100200" },
                 new object[] { "20X3", "8%", 150000, "500100200" },
@@ -60,8 +53,8 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
         public void ACompanyThatAlreadyHasFinancialDataSavesNothing()
         {
             TestPlatform platform = new TestPlatform();
-            Company alfa = NewCompany("500100200");
-            Company beta = NewCompany("500100300");
+            Company alfa = TestPlatform.NewCompany("500100200");
+            Company beta = TestPlatform.NewCompany("500100300");
             Financial.Repository.Save(new Financial() { FiscalYear = 2020, RevenueChange = "1%", CompanyFinancialRecords = alfa });
             platform.Sheet("Financial", Header,
                 new object[] { 2022, "5%", 120000, "500100200" },
@@ -78,7 +71,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
         public void AnUnknownVatAbortsTheRun()
         {
             TestPlatform platform = new TestPlatform();
-            Company alfa = NewCompany("500100200");
+            Company alfa = TestPlatform.NewCompany("500100200");
             platform.Sheet("Financial", Header,
                 new object[] { 2022, "5%", 120000, "500100200" },
                 new object[] { 2022, "3%", 90000, "999999999" });

@@ -15,21 +15,14 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
     {
         private static readonly string[] Header = { "Reference", "Title", "Category Code", "Scope", "Company Fiscal Id" };
 
-        private static Company NewCompany(string vat, User primaryContact)
-        {
-            Company company = new Company() { VAT = vat, IsActive = true, PrimaryContact = primaryContact };
-            company.Persist();
-            return company;
-        }
-
         [Fact]
         public void EachRunOfRowsOfACompanyBecomesOneInterestWithItsCurrentCategories()
         {
             TestPlatform platform = new TestPlatform();
             User contact = new User() { DisplayName = "ana" };
             contact.Persist();
-            Company alfa = NewCompany("500100200", contact);
-            Company beta = NewCompany("500100300", null);
+            Company alfa = TestPlatform.NewCompany("500100200", contact);
+            Company beta = TestPlatform.NewCompany("500100300", null);
             platform.Sheet("Interests", Header,
                 new object[] { "INT-1", "Construction works", "1010", "Public", "500100200" },
                 new object[] { "INT-1", "Construction works", "2020", "Public", "500100200" },
@@ -55,11 +48,11 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
         public void AnInvalidScopeOrCategoryAnUnknownCompanyOrOneWithInterestsMarksItsGroupError()
         {
             TestPlatform platform = new TestPlatform();
-            NewCompany("500100200", null);
-            NewCompany("500100300", null);
-            Company withInterest = NewCompany("500100400", null);
+            TestPlatform.NewCompany("500100200", null);
+            TestPlatform.NewCompany("500100300", null);
+            Company withInterest = TestPlatform.NewCompany("500100400", null);
             Interest.Repository.Save(new Interest() { OwnerId = withInterest.Id, Reference = "OLD" });
-            Company valid = NewCompany("500100500", null);
+            Company valid = TestPlatform.NewCompany("500100500", null);
             platform.Sheet("Interests", Header,
                 new object[] { "INT-1", "Works", "1010", "Everyone", "500100200" },
                 new object[] { "INT-2", "Works", "1010", "Public", "500100300" },

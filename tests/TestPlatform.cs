@@ -3,6 +3,8 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using AlneDex.Entities.Community.Companies;
+using AlneDex.Entities.Community.Users;
 using ClosedXML.Excel;
 using Xunit;
 
@@ -51,6 +53,16 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
             configuration.AppSettings.Settings.Add(key, value);
             configuration.Save();
             ConfigurationManager.RefreshSection("appSettings");
+        }
+
+        /// <summary>
+        /// Persists an active company with that VAT, named after it.
+        /// </summary>
+        internal static Company NewCompany(string vat, User primaryContact = null)
+        {
+            Company company = new Company() { VAT = vat, CommercialName = "Company " + vat, IsActive = true, PrimaryContact = primaryContact };
+            company.Persist();
+            return company;
         }
 
         /// <summary>
