@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Transactions;
@@ -109,7 +110,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                     //EBITDA
                     if (dr[EBITDA] != DBNull.Value && !string.IsNullOrEmpty(dr[EBITDA].ToString().Trim()))
                     {
-                        newFinancial.EBITDA = Convert.ToDecimal(dr[EBITDA]);
+                        newFinancial.EBITDA = decimal.Parse(dr[EBITDA].ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture);
                     }
 
                     //CompanyFinancialRecords
@@ -173,7 +174,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             bool isMissingEBITDA = false;
             bool isMissingCompanyRegistrationNumber = false;
             int outParse = 0;
-            double out1Parse;
+            decimal out1Parse;
 
             foreach (DataRow dr in dt.Rows)
             {
@@ -202,14 +203,14 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                     tw.WriteLine("Missing data in mandatory field at row {0}", dt.Rows.IndexOf(dr).ToString());
                 }
 
-                // EBITDA is checked with double.TryParse but converted later with
-                // Convert.ToDecimal, so a value outside the decimal range could still pass here.
+                // EBITDA is checked with the same number styles as the later decimal.Parse, so a
+                // value in scientific notation passes and one outside the decimal range does not.
                 if (dr[EBITDA] == DBNull.Value || string.IsNullOrEmpty(dr[EBITDA].ToString().Trim()))
                 {
                     isMissingEBITDA = true;
                     tw.WriteLine("Missing data in mandatory field at row {0}", dt.Rows.IndexOf(dr).ToString());
                 }
-                else if (dr[EBITDA] != DBNull.Value && !double.TryParse(dr[EBITDA].ToString().Trim(), out out1Parse))
+                else if (dr[EBITDA] != DBNull.Value && !decimal.TryParse(dr[EBITDA].ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out out1Parse))
                 {
                     isMissingEBITDA = true;
                     tw.WriteLine(string.Format("Invalid data in mandatory field {0} at row {1}", EBITDA, dt.Rows.IndexOf(dr).ToString()));

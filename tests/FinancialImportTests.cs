@@ -20,7 +20,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
                 new object[] { 2022, "5%", 120000.5, "500100200" },
                 new object[] { 2024, "9%", 160000, "500100200" },
                 new object[] { 2023, "8%", 150000, "500100200" },
-                new object[] { 2023, "3%", 90000, "500100300" });
+                new object[] { 2023, "3%", "9E+4", "500100300" });
 
             FinancialExctract.ExcelDataAccess(platform.Log, "Financial");
 
@@ -28,6 +28,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
             Assert.Equal(120000.5m, Financial.Repository.ByCompanyFinancialRecords(alfa.Id, false).Single(f => f.FiscalYear == 2022).EBITDA);
             Assert.Equal(2024, CompanyProfile.Repository.GetByOwner(alfa.Id).Single().SelectedFiscalYear.FiscalYear);
             Assert.Equal("3%", CompanyProfile.Repository.GetByOwner(beta.Id).Single().SelectedFiscalYear.RevenueChange);
+            Assert.Equal(90000m, CompanyProfile.Repository.GetByOwner(beta.Id).Single().SelectedFiscalYear.EBITDA);
         }
 
         [Fact]
