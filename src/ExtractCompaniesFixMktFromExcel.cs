@@ -34,6 +34,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                 throw new FileNotFoundException("ConfigurationFilePath not found.");
             var configuration = ImportConfiguration.Deserialize(File.ReadAllBytes(configurationFilePath));
             var vatElement = configuration.FieldMap.Find(e => e.Path == "VAT");
+            ExtractCompaniesFromExcel.IDX_IMPORTED = -1;
 
             try
             {

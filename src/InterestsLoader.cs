@@ -233,11 +233,12 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
 
         /// <summary>
         /// Each header is located by the first cell holding its text anywhere in the used area. A
-        /// missing header throws before any row is read. The static indexes keep their values
-        /// between calls.
+        /// missing header throws before any row is read. highestColumn starts again from 0 on
+        /// each call.
         /// </summary>
         private static void LoadIndexes(Worksheet workSheet)
         {
+            highestColumn = 0;
 
             CellArea excelArea = new CellArea();
             excelArea.StartRow = 0;

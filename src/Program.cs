@@ -20,8 +20,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
     {
         /// <summary>
         /// Both column indexes start at -1 and are only set by LoadIndexes from the header rows.
-        /// They are static, so a second call in the same process keeps the columns found by the
-        /// first call.
+        /// They are static, so each import sets IDX_IMPORTED back to -1 before it reads its sheet.
         /// </summary>
         internal static int IDX_IMPORTED = -1;
         private static int IDX_ERROR_MESSAGE = -1;
@@ -43,6 +42,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                 throw new FileNotFoundException("ConfigurationFilePath not found.");
             var fileBytes = File.ReadAllBytes(configurationFilePath);
             var configuration = ImportConfiguration.Deserialize(fileBytes);
+            IDX_IMPORTED = -1;
 
             try
             {                
@@ -165,7 +165,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                 int currIdx = 0;
                 foreach (Cell currCell in rowToProcess)
                 {
-                    currIdx++;
+                    currIdx = currCell.Column + 1;
                 }
 
                 // The status column goes just past the last cell of the header row and the message

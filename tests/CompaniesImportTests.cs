@@ -59,6 +59,18 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading.Test
         }
 
         [Fact]
+        public void TheStatusGoesPastTheLastHeaderCellAlsoWhenACellBeforeItIsEmpty()
+        {
+            TestPlatform platform = new TestPlatform();
+            platform.Sheet("Companies", new[] { "Commercial Name", "VAT", "Want To DO", null, "Notes" },
+                new object[] { "Alfa Lda", "500100200", "POSSOCOMPRAR", null, "Key account" });
+
+            ExtractCompaniesFromExcel.ExcelDataAccess(platform.Log, "Companies");
+
+            Assert.Equal(new[] { "Alfa Lda", "500100200", "POSSOCOMPRAR", "Key account", "SUCCESS" }, TestPlatform.Texts(platform.Copy(platform.ExcelPath, "Companies"), 2));
+        }
+
+        [Fact]
         public void ARerunOnTheSavedCopySkipsTheSuccessRows()
         {
             TestPlatform platform = new TestPlatform();
