@@ -96,6 +96,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             if (!validateArgs(args, tw, out sheetParameter))
             {
                 showHowToCall(tw);
+                tw.Close();
                 Console.ReadKey();
                 return;
             }

@@ -331,7 +331,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             //Display Name
             cell = ws.Cells.FindString(DISPLAY_NAME, null, specifications, false);
             // The header search does not match case, and the first cell holding the text wins;
-            // every column except Country is required.
+            // every column is required.
             if (cell != null && cell.Row < specifications.EndRow)
             {
                 IDX_DISPLAY_NAME = cell.Column;
@@ -392,14 +392,13 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
 
             //Country
             cell = ws.Cells.FindString(COUNTRY, null, specifications, false);
-            // Country has no throw branch, so without it IDX_COUNTRY stays -1 and reading any row
-            // throws IndexOutOfRangeException.
             if (cell != null && cell.Row < specifications.EndRow)
             {
                 IDX_COUNTRY = cell.Column;
                 if (IDX_COUNTRY > maxIDX)
                     maxIDX = IDX_COUNTRY;
             }
+            else throw new ArgumentException(String.Format("Column Not Found {0}", COUNTRY));
 
             //State
             cell = ws.Cells.FindString(STATE, null, specifications, false);
