@@ -50,9 +50,8 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
         {
             // The workbook path comes from the ExcelFilePath app setting, and the sheet is picked
             // by the name passed in.
-            string path = ConfigurationManager.AppSettings["ExcelFilePath"] as string;
+            string path = ConfigurationManager.AppSettings["ExcelFilePath"];
             tw.WriteLine(string.Format("Loading the data from {0}", path));
-            DataTable dataTable = new DataTable();
             //Open the workbook
             Workbook workbook = new Workbook(path);
 
@@ -60,7 +59,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             Worksheet workSheet = workbook.Worksheets[sheetName];
 
             //Export the content of the Excel file into a DataTable
-            dataTable = workSheet.Cells.ExportDataTableAsString(
+            DataTable dataTable = workSheet.Cells.ExportDataTableAsString(
             0, 0, workSheet.Cells.MaxRow + 1, workSheet.Cells.MaxColumn + 1, true);
             dataTable.AcceptChanges();
 
@@ -116,8 +115,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                     //CompanyFinancialRecords
                     if (dr[COMPANY_VAT] != DBNull.Value && !string.IsNullOrEmpty(dr[COMPANY_VAT].ToString().Trim()))
                     {
-                        string companyVAT = "";
-                        companyVAT = dr[COMPANY_VAT].ToString().Trim();
+                        string companyVAT = dr[COMPANY_VAT].ToString().Trim();
                         // The match uses an exact, case-sensitive VAT comparison on the trimmed
                         // cell text, so the sheet and the database must hold the same spelling.
                         newFinancial.CompanyFinancialRecords = companyList.AsParallel().WithExecutionMode(ParallelExecutionMode.ForceParallelism).FirstOrDefault(c => c.VAT.Equals(companyVAT));
@@ -341,7 +339,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
         {
             if (dt.Rows.Count == 0)
                 return dt;
-            DataTable dtNull = new DataTable();
+            DataTable dtNull;
             EnumerableRowCollection<DataRow> query =
                 from row in dt.AsEnumerable()
                 where !row.ItemArray.All(field => field is System.DBNull || string.Compare((field as string).Trim(), string.Empty) == 0)
