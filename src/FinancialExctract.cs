@@ -172,7 +172,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             bool isMissingEBITDA = false;
             bool isMissingCompanyRegistrationNumber = false;
             int outParse = 0;
-            decimal out1Parse;
+            decimal outDecimalParse;
 
             foreach (DataRow dr in dt.Rows)
             {
@@ -208,7 +208,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                     isMissingEBITDA = true;
                     tw.WriteLine("Missing data in mandatory field at row {0}", dt.Rows.IndexOf(dr).ToString());
                 }
-                else if (dr[EBITDA] != DBNull.Value && !decimal.TryParse(dr[EBITDA].ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out out1Parse))
+                else if (dr[EBITDA] != DBNull.Value && !decimal.TryParse(dr[EBITDA].ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out outDecimalParse))
                 {
                     isMissingEBITDA = true;
                     tw.WriteLine(string.Format("Invalid data in mandatory field {0} at row {1}", EBITDA, dt.Rows.IndexOf(dr).ToString()));
@@ -238,11 +238,11 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
         {
             // Field<string> assumes the VAT column holds strings, which holds because the sheet
             // was exported with every cell as text.
-            List<string> words = dtExtracted.AsEnumerable().Select(dr => dr.Field<string>(COMPANY_VAT)).ToList();
+            List<string> vats = dtExtracted.AsEnumerable().Select(dr => dr.Field<string>(COMPANY_VAT)).ToList();
 
-            words = words.Where(x => x != null && x != string.Empty).ToList();
+            vats = vats.Where(x => x != null && x != string.Empty).ToList();
 
-            if (words.Count != words.Distinct().Count())
+            if (vats.Count != vats.Distinct().Count())
             {
                 tw.WriteLine("Exists duplicated data in the Excel File");
                 return true;
@@ -339,7 +339,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
         {
             if (dt.Rows.Count == 0)
                 return dt;
-            DataTable dtNull;
+            DataTable dtWithData;
             EnumerableRowCollection<DataRow> query =
                 from row in dt.AsEnumerable()
                 where !row.ItemArray.All(field => field is System.DBNull || string.Compare((field as string).Trim(), string.Empty) == 0)
@@ -347,11 +347,11 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             // CopyToDataTable throws on an empty sequence, so a sheet with only blank rows gets an
             // empty copy of the column layout instead.
             if (query.Count() > 0)
-                dtNull = query.CopyToDataTable();
+                dtWithData = query.CopyToDataTable();
             else
-                dtNull = dt.Clone();
+                dtWithData = dt.Clone();
 
-            return dtNull;
+            return dtWithData;
         }
     }
 }

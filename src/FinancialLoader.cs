@@ -35,35 +35,35 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                 {
                     foreach (var vat in financialList.Keys)
                     {
-                        Financial selectedFunding = null;
-                        foreach (var funding in financialList[vat])
+                        Financial selectedFinancial = null;
+                        foreach (var financial in financialList[vat])
                         {
 
                             // Each record is saved before the comparison, so every year is stored,
                             // not just the latest one.
-                            Financial.Repository.Save(funding);
+                            Financial.Repository.Save(financial);
 
-                            if (selectedFunding == null)
+                            if (selectedFinancial == null)
                             {
-                                selectedFunding = funding;
+                                selectedFinancial = financial;
                                 continue;
                             }
 
                             // The strict greater-than keeps the first row seen when two rows share
                             // the same fiscal year.
-                            if (funding.FiscalYear > selectedFunding.FiscalYear)
+                            if (financial.FiscalYear > selectedFinancial.FiscalYear)
                             {
-                                selectedFunding = funding;
+                                selectedFinancial = financial;
                                 continue;
                             }
 
                         }
 
                         //We complete the Company Profile as well - regardless the company was created with profile or not. 
-                        var companyProfile = CompanyProfile.Repository.GetByOwner(selectedFunding.CompanyFinancialRecords.Id).FirstOrDefault() ?? new CompanyProfile();
+                        var companyProfile = CompanyProfile.Repository.GetByOwner(selectedFinancial.CompanyFinancialRecords.Id).FirstOrDefault() ?? new CompanyProfile();
 
-                        companyProfile.Owner = selectedFunding.CompanyFinancialRecords;
-                        companyProfile.SelectedFiscalYear = selectedFunding;
+                        companyProfile.Owner = selectedFinancial.CompanyFinancialRecords;
+                        companyProfile.SelectedFiscalYear = selectedFinancial;
                         CompanyProfile.Repository.Save(companyProfile);
 
                     }

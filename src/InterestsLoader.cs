@@ -541,15 +541,15 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             // most once for the life of the process.
             if (listOfCategories.ContainsKey(categoryCode))
             {
-                var cList = listOfCategories[categoryCode];
+                var cachedCategory = listOfCategories[categoryCode];
 
                 // A fresh instance is built on each cache hit, so no two interests share a
                 // category object.
                 category = new InterestCategoryRefData();
-                category.InterestCategoryCode = cList.InterestCategoryCode;
-                category.InterestCategoryVersion = cList.InterestCategoryVersion;
-                category.InterestCategoryNorm = cList.InterestCategoryNorm;
-                category.InterestCategoryTypeCode = cList.InterestCategoryTypeCode;
+                category.InterestCategoryCode = cachedCategory.InterestCategoryCode;
+                category.InterestCategoryVersion = cachedCategory.InterestCategoryVersion;
+                category.InterestCategoryNorm = cachedCategory.InterestCategoryNorm;
+                category.InterestCategoryTypeCode = cachedCategory.InterestCategoryTypeCode;
             }
             else
             {
@@ -588,26 +588,26 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
         /// <summary>
         /// The message goes to the log once and is written on every row of the group.
         /// </summary>
-        private static void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, List<int> rowsIndex, string errorMessage)
+        private static void WriteErrorExcel(TextWriter tw, Worksheet workSheet, List<int> rowsIndex, string errorMessage)
         {
             tw.WriteLine(errorMessage);
 
             foreach (var rowIndex in rowsIndex)
             {
-                contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
-                contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
+                workSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
+                workSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
             }
         }
 
         /// <summary>
         /// A null message clears any error text left from an earlier run.
         /// </summary>
-        private static void WriteSuccessExcel(Worksheet contractsSheet, List<int> rowsIndex, string message)
+        private static void WriteSuccessExcel(Worksheet workSheet, List<int> rowsIndex, string message)
         {
             foreach (var rowIndex in rowsIndex)
             {
-                contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
-                contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
+                workSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
+                workSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
             }
         }
 

@@ -220,7 +220,7 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
             return result;
         }
 
-        private static void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, int rowIndex, IEnumerable<string> errorMessages)
+        private static void WriteErrorExcel(TextWriter tw, Worksheet workSheet, int rowIndex, IEnumerable<string> errorMessages)
         {
             StringBuilder errorMessage = new StringBuilder();
             foreach (var message in errorMessages)
@@ -228,27 +228,27 @@ namespace AlneDex.Database.Marketplace.Migration.CompaniesFromExcel.Loading
                 errorMessage.AppendLine(message);
             }
 
-            WriteErrorExcel(tw, contractsSheet, rowIndex, errorMessage.ToString());
+            WriteErrorExcel(tw, workSheet, rowIndex, errorMessage.ToString());
         }
 
         /// <summary>
         /// The message is written to both the log and the row's message column. The row's status
         /// cell is set to ERROR.
         /// </summary>
-        internal static void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, int rowIndex, string errorMessage)
+        internal static void WriteErrorExcel(TextWriter tw, Worksheet workSheet, int rowIndex, string errorMessage)
         {
             tw.WriteLine(errorMessage);
 
-            contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
-            contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
+            workSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
+            workSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
         }
 
-        internal static void WriteSuccessExcel(Worksheet contractsSheet, int rowIndex, string message = null)
+        internal static void WriteSuccessExcel(Worksheet workSheet, int rowIndex, string message = null)
         {
-            contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
+            workSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
             // This clears any error left on the row by an earlier run, because the default message
             // is null.
-            contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
+            workSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
         }
 
         /// <summary>
